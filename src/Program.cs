@@ -438,7 +438,7 @@ namespace CVLauncher
             {
                 try
                 {
-                    while (Process.GetProcessById(cmd.pid) != null)
+                    while (!Process.GetProcessById(cmd.pid).HasExited)
                     {
                         System.Threading.Thread.Sleep(100);
                     }
