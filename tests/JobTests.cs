@@ -96,11 +96,11 @@ namespace CVLauncher.Tests
         public void LauncherUpdate_ReplacesTheExeAndRestartsWithTheSameToken()
         {
             Install();
-            WriteVersion("launcher_version.json", "0.0.5");
+            WriteVersion("launcher_version.json", 0, 0, 5);
 
             Launch(Path.Combine(installed, "CVLauncher.exe"), "caravanstories:token");
             WaitFor(() => ServerSaid("GET /CVLauncher.exe"));
-            WriteVersion("launcher_version.json", "0.0.4");
+            WriteVersion("launcher_version.json", 0, 0, 4);
 
             Assert.Equal(new[] { "--link_login_token", "token" }, ClientLog());
             Assert.True(File.Exists(Path.Combine(installed, "CVLauncher.exe.old")));
@@ -120,7 +120,7 @@ namespace CVLauncher.Tests
         public void ClientUpdate_ExtractsTheNewClientThenStartsIt()
         {
             Install();
-            WriteVersion("version.json", "1.0.1");
+            WriteVersion("version.json", 1, 0, 1);
             using (ZipArchive zip = ZipFile.Open(Path.Combine(served, "latest.zip"), ZipArchiveMode.Update))
             {
                 zip.CreateEntry("data/new.txt");
@@ -152,7 +152,6 @@ namespace CVLauncher.Tests
         {
             string client = Path.Combine(home, "Caravan");
             File.Copy("/bin/sleep", client);
-            Process.Start("chmod", "+x " + client).WaitForExit();
             using (Process running = Start(client, "60", false))
             {
                 Finish(Launch(downloaded, ""));
@@ -231,14 +230,13 @@ namespace CVLauncher.Tests
         string[] ClientLog()
         {
             string log = Path.Combine(installed, "client.log");
-            WaitFor(() => File.Exists(log));
+            WaitFor(() => File.Exists(log) && Process.GetProcessesByName("Caravan").Length == 0);
             return File.ReadAllLines(log);
         }
 
-        void WriteVersion(string name, string version)
+        void WriteVersion(string name, int major, int minor, int revision)
         {
-            string[] parts = version.Split('.');
-            File.WriteAllText(Path.Combine(served, name), string.Format("{{\"master_version\":{{\"major\":{0},\"minor\":{1},\"revision\":{2}}}}}", parts[0], parts[1], parts[2]));
+            File.WriteAllText(Path.Combine(served, name), VersionInfoTests.Json(major, minor, revision));
         }
 
         string SchemeCommand()

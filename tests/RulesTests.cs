@@ -8,9 +8,14 @@ namespace CVLauncher.Tests
 {
     public class VersionInfoTests
     {
+        internal static string Json(int major, int minor, int revision)
+        {
+            return string.Format("{{\"master_version\":{{\"major\":{0},\"minor\":{1},\"revision\":{2}}}}}", major, minor, revision);
+        }
+
         static VersionInfo Parse(int major, int minor, int revision)
         {
-            return VersionInfo.CreateFromJson(string.Format("{{\"master_version\":{{\"major\":{0},\"minor\":{1},\"revision\":{2}}}}}", major, minor, revision));
+            return VersionInfo.CreateFromJson(Json(major, minor, revision));
         }
 
         [Fact]
