@@ -18,7 +18,7 @@ namespace CVLauncher.Tests
         readonly string home = TestFolder.Create();
         readonly string served;
         readonly string downloaded;
-        readonly string installed;
+        string installed;
         readonly string registry;
         readonly Process server;
         readonly List<string> serverLog = new List<string>();
@@ -85,7 +85,9 @@ namespace CVLauncher.Tests
         [Fact]
         public void TokenStart_StartsTheClientWithTheDecodedToken()
         {
-            Install();
+            // A folder with a space, as the default one has on Windows when the user name has one.
+            installed = Path.Combine(home, "My Games", "CaravanStorys");
+            Install(installed);
 
             Finish(Launch(Path.Combine(installed, "CVLauncher.exe"), "caravanstories:a%20b%22c"));
 
@@ -181,16 +183,20 @@ namespace CVLauncher.Tests
             Assert.False(Directory.Exists(installed));
         }
 
-        void Install()
+        void Install(string folder = null)
         {
             Process launcher = Launch(downloaded, "");
+            if (folder != null)
+            {
+                Press("CaravanStorys$", "type '" + folder + "'");
+            }
             Press("CaravanStorys$");
             Finish(launcher);
         }
 
         Process Launch(string exe, string arguments)
         {
-            return Start("mono", exe + " " + arguments, false);
+            return Start("mono", "\"" + exe + "\" " + arguments, false);
         }
 
         Process Start(string program, string arguments, bool redirect)
@@ -205,10 +211,10 @@ namespace CVLauncher.Tests
             return Process.Start(psi);
         }
 
-        // Points at the first visible window whose name matches and presses Enter there.
-        static void Press(string windowName)
+        // Points at the first visible window whose name matches and sends it the keys: Enter unless told.
+        static void Press(string windowName, string keys = "key Return")
         {
-            using (Process xdotool = Process.Start("xdotool", string.Format("search --sync --onlyvisible --name '{0}' mousemove --window %1 5 5 key Return", windowName)))
+            using (Process xdotool = Process.Start("xdotool", string.Format("search --sync --onlyvisible --name '{0}' mousemove --window %1 5 5 {1}", windowName, keys)))
             {
                 Assert.True(xdotool.WaitForExit(30000), "no window " + windowName);
             }

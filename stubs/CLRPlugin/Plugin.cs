@@ -1,7 +1,9 @@
 // Stand-in for CLRPlugin.dll, which on Windows starts the game client as the desktop user from the
-// elevated launcher. This one starts the program named at the head of the command line with the
-// rest as its arguments, and returns whether it started.
+// elevated launcher. This one reads the command line as Windows' CreateProcess does when given no
+// program name: the program is the shortest head, cut before a space, that names an existing file
+// (else the whole line), the rest its arguments. It returns whether the program started.
 using System.Diagnostics;
+using System.IO;
 
 namespace CLRPlugin
 {
@@ -10,6 +12,10 @@ namespace CLRPlugin
         public static bool RunAsDesktopUser(string commandLine)
         {
             int split = commandLine.IndexOf(' ');
+            while (split >= 0 && !File.Exists(commandLine.Substring(0, split)))
+            {
+                split = commandLine.IndexOf(' ', split + 1);
+            }
             if (split < 0)
             {
                 split = commandLine.Length;
