@@ -332,7 +332,7 @@ namespace CVLauncher
                     args.isComp = true;//正常終了
                 }
 
-                wc.Dispose();
+                wc?.Dispose();
                 wc = null;
                 args.current = args.end;
                 progress(this, args);

@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -96,6 +99,31 @@ namespace CVLauncher.Tests
                 File.Delete(ini);
                 CustomString.ClientURL = clientUrl;
             }
+        }
+    }
+
+    public class DownloadTests
+    {
+        [Fact]
+        public void DisposingMidwayEndsTheDownloadAsAborted()
+        {
+            // A server that takes the connection and never answers, so the download is still running.
+            TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            Download.ProgressArg ended = null;
+            Download download = new Download();
+            download.Start(string.Format("http://127.0.0.1:{0}/latest.zip", ((IPEndPoint)silent.LocalEndpoint).Port), delegate(Download d, Download.ProgressArg arg)
+            {
+                ended = arg;
+            });
+
+            download.Dispose();
+            for (int i = 0; i < 200 && ended == null; i++)
+            {
+                Thread.Sleep(50);
+            }
+            silent.Stop();
+            Assert.True(ended != null && ended.isAbort, "the download did not end as aborted");
         }
     }
 
