@@ -83,7 +83,7 @@ namespace CVLauncher
                 if (!IsAdministrator())
                 {
                     //管理者として起動
-                    if (Configure.Runasadmin("-unreg"))
+                    if (Configure.Runasadmin(string.Format("-unreg {0}", GetProcessArg())))
                     {
                         //認証OK
                         return EResist.Runas;
@@ -215,7 +215,7 @@ namespace CVLauncher
         void DelFolder()
         {
             string tempfile = string.Format("{0}/uninstall.bat", ClientInstallFolder);
-            string batContent = string.Format("@timeout /t 2\r\n@del /f /q \"{0}\"", ClientInstallFolder);
+            string batContent = string.Format("@timeout /t 2\r\n@rmdir /s /q \"{0}\"", ClientInstallFolder);
             File.WriteAllText(tempfile, batContent);
             ProcessStartInfo psi = new ProcessStartInfo
             {
@@ -273,7 +273,7 @@ namespace CVLauncher
                 //アンインストラ登録
                 RegistryKey hklm = Registry.LocalMachine;
                 RegistryKey keyreg = hklm.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + Nodes.Name);
-                string uninstallCmd = string.Format("{0}/{1} -unreg", ClientInstallFolder, Path.GetFileName(System.Windows.Forms.Application.ExecutablePath));
+                string uninstallCmd = string.Format("\"{0}/{1}\" -unreg", ClientInstallFolder, Path.GetFileName(System.Windows.Forms.Application.ExecutablePath));
                 keyreg.SetValue("DisplayName", CustomString.UninstallName);
                 keyreg.SetValue("UninstallString", uninstallCmd);
                 keyreg.Close();

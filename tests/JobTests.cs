@@ -70,7 +70,7 @@ namespace CVLauncher.Tests
             Assert.Equal("1.0.0", VersionInfo.CreateFromLocalJson(Path.Combine(installed, "latest.json")).ToString());
             Assert.Contains(string.Format("&quot;{0}/CVLauncher.exe&quot; &quot;%1&quot;", installed), SchemeCommand());
             string uninstall = File.ReadAllText(Path.Combine(UninstallKey(), "values.xml"));
-            Assert.Contains(string.Format("{0}/CVLauncher.exe -unreg", installed), uninstall);
+            Assert.Contains(string.Format("&quot;{0}/CVLauncher.exe&quot; -unreg", installed), uninstall);
             Assert.Contains("CaravanStorys", uninstall);
         }
 
@@ -146,7 +146,7 @@ namespace CVLauncher.Tests
             Finish(Launch(Path.Combine(installed, "CVLauncher.exe"), "-unreg"));
             Assert.False(Directory.Exists(Path.Combine(registry, "ClassesRoot", "caravanstories")));
             Assert.False(Directory.Exists(UninstallKey()));
-            Assert.Contains("del", File.ReadAllText(Path.Combine(installed, "uninstall.bat")));
+            Assert.Contains("rmdir /s /q", File.ReadAllText(Path.Combine(installed, "uninstall.bat")));
         }
 
         [Fact]
