@@ -255,7 +255,7 @@ namespace CVLauncher.Tests
             return Path.Combine(registry, "LocalMachine", "software", "microsoft", "windows", "currentversion", "uninstall", "caravanstories");
         }
 
-        static void WaitFor(Func<bool> condition)
+        internal static void WaitFor(Func<bool> condition)
         {
             for (int i = 0; i < 600 && !condition(); i++)
             {

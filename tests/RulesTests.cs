@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -118,12 +117,9 @@ namespace CVLauncher.Tests
             });
 
             download.Dispose();
-            for (int i = 0; i < 200 && ended == null; i++)
-            {
-                Thread.Sleep(50);
-            }
+            JobTests.WaitFor(() => ended != null);
             silent.Stop();
-            Assert.True(ended != null && ended.isAbort, "the download did not end as aborted");
+            Assert.True(ended.isAbort, "the download did not end as aborted");
         }
     }
 
