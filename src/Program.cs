@@ -161,9 +161,9 @@ namespace CVLauncher
             }
             else
             {
-                using (StreamReader sr = new StreamReader(new MemoryStream()))
+                using (MemoryStream ms = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(Properties.Resources.scm)))
                 {
-                    Nodes = serializer.Deserialize(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(Properties.Resources.scm))) as SchemaNode;
+                    Nodes = serializer.Deserialize(ms) as SchemaNode;
                 }
             }
         }
