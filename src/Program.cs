@@ -734,11 +734,10 @@ namespace CVLauncher
 
                 }
 
-                System.Reflection.MethodInfo MyMethod = System.Reflection.Assembly.LoadFrom("CLRPlugin.dll").GetModule("CLRPlugin.dll").GetType("CLRPlugin.Plugin").GetMethod("RunAsDesktopUser");
+                System.Reflection.MethodInfo runAsDesktopUser = System.Reflection.Assembly.LoadFrom("CLRPlugin.dll").GetModule("CLRPlugin.dll").GetType("CLRPlugin.Plugin").GetMethod("RunAsDesktopUser");
                 object[] param = new object[] { path };
 
-                var ret = (bool)MyMethod.Invoke(null, param);
-                return ret;
+                return (bool)runAsDesktopUser.Invoke(null, param);
             }
             catch
             {
