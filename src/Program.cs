@@ -641,18 +641,13 @@ namespace CVLauncher
                 string str = args[i];
                 if((str.Length <= 1) || (str[0] != '-'))
                 {
-                    bool isSuccess = false;
-
                     //ログイントークン
                     SchemaNode nodes = Configure.Instance.Nodes;
                     if (str.ToLower().IndexOf(nodes.Name.ToLower() + ":") == 0)
                     {
-                        isSuccess = true;
                         cmd.loginToken = Uri.UnescapeDataString(str.Substring(nodes.Name.Length + 1));
                         break;
                     }
-
-                    if( isSuccess ) {continue;}
 
                     return null;
                 }
