@@ -117,7 +117,7 @@ namespace CVLauncher.Tests
             });
 
             download.Dispose();
-            JobTests.WaitFor(() => ended != null);
+            EndToEndTests.WaitFor(() => ended != null);
             silent.Stop();
             Assert.True(ended.isAbort, "the download did not end as aborted");
         }

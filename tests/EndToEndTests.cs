@@ -12,7 +12,7 @@ namespace CVLauncher.Tests
 {
     // Each test starts the built CVLauncher.exe under Mono as the README does, with a HOME and a
     // registry of its own, against the stand-in download server on a free port.
-    public class JobTests : IDisposable
+    public class EndToEndTests : IDisposable
     {
         static readonly string Top = FindTop();
         readonly string home = TestFolder.Create();
@@ -23,7 +23,7 @@ namespace CVLauncher.Tests
         readonly Process server;
         readonly List<string> serverLog = new List<string>();
 
-        public JobTests()
+        public EndToEndTests()
         {
             served = Path.Combine(home, "served");
             downloaded = Path.Combine(home, "download", "CVLauncher.exe");
